@@ -28,9 +28,9 @@ namespace Example
             var purchaseOrder = Store(service, new Entity("pm_purchaseorder") { ["pm_orderid"] = order, ["transactioncurrencyid"] = currency });
             Store(service, new Entity("pm_puchaseordersettings") { ["pm_defaultcost"] = "pm_unitcost", ["pm_defaultsupplier"] = "pm_vendorid", ["pm_dfaultmappingfields"] = "productdescription:pm_name;", ["pm_taxrate"] = 8m });
 
-            var boltsLine = CreateLine(service, purchaseOrder, "Steel bolts", bolts, null, 4m);
-            var nutsLine = CreateLine(service, purchaseOrder, "Hex nuts", nuts, null, 10m);
-            var serviceLine = CreateLine(service, purchaseOrder, "Installation service", null, "Installation service", 2m);
+            var boltsLine = CreateLine(service, purchaseOrder, "Steel bolts", bolts, 4m);
+            var nutsLine = CreateLine(service, purchaseOrder, "Hex nuts", nuts, 10m);
+            var serviceLine = CreateLine(service, purchaseOrder, "Installation service", null, 2m);
 
             Console.WriteLine("== Create a line with quantity 0");
             var refused = new Entity("pm_purchaseorderlineitem") { ["pm_productid"] = bolts, ["pm_isproductoverriden"] = false, ["pm_quantity"] = 0m, ["pm_purchaseorderid"] = purchaseOrder, ["pm_fireplugin"] = true };
@@ -60,9 +60,10 @@ namespace Example
         }
 
         /// <summary>
-        /// Stores a new line, then runs both Create steps on it, as the organization does.
+        /// Stores a new line, a write-in of that name when no product is given, then runs both Create
+        /// steps on it, as the organization does.
         /// </summary>
-        static EntityReference CreateLine(IOrganizationService service, EntityReference purchaseOrder, string name, EntityReference product, string writeIn, decimal quantity)
+        static EntityReference CreateLine(IOrganizationService service, EntityReference purchaseOrder, string name, EntityReference product, decimal quantity)
         {
             Console.WriteLine("== Create a line for " + name);
             var line = new Entity("pm_purchaseorderlineitem") { ["pm_isproductoverriden"] = product == null, ["pm_quantity"] = quantity, ["pm_purchaseorderid"] = purchaseOrder, ["pm_fireplugin"] = true };
@@ -72,7 +73,7 @@ namespace Example
             }
             else
             {
-                line["pm_productdescription"] = writeIn;
+                line["pm_productdescription"] = name;
             }
             line.Id = service.Create(line);
             PluginExecution.Run(new POLineItem_Oncreation(), service, "Create", line);
