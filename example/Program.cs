@@ -28,7 +28,7 @@ namespace Example
             var purchaseOrder = Store(service, new Entity("pm_purchaseorder") { ["pm_orderid"] = order, ["transactioncurrencyid"] = currency });
             Store(service, new Entity("pm_puchaseordersettings") { ["pm_defaultcost"] = "pm_unitcost", ["pm_defaultsupplier"] = "pm_vendorid", ["pm_dfaultmappingfields"] = "productdescription:pm_name;", ["pm_taxrate"] = 8m });
 
-            var boltsLine = CreateLine(service, purchaseOrder, "Steel bolts", bolts, 4m);
+            CreateLine(service, purchaseOrder, "Steel bolts", bolts, 4m);
             var nutsLine = CreateLine(service, purchaseOrder, "Hex nuts", nuts, 10m);
             var serviceLine = CreateLine(service, purchaseOrder, "Installation service", null, 2m);
 
