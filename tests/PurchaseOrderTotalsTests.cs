@@ -42,6 +42,10 @@ namespace PurchaseManager.Tests
             PluginExecution.Run(new PoSalesTax(), service, "Update", new Entity(changed.LogicalName, changed.Id) { ["pm_subtotal"] = new Money(50m), ["pm_tax"] = new Money(5m), ["pm_totalamount"] = new Money(55m) });
 
             AssertTotals(60m, 6m, 66m);
+
+            PluginExecution.Run(new PoSalesTax(), service, "Update", new Entity(changed.LogicalName, changed.Id) { ["pm_tax"] = new Money(4m) });
+
+            AssertTotals(30m, 5m, 33m);
         }
 
         [Fact]

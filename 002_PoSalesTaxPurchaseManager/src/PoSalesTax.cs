@@ -125,10 +125,11 @@ namespace PoSalesTax_PurchaseManager
 
                             // The query sum still holds this line's stored tax, so the stored
                             // value is swapped for the incoming one. For example, lines of 10 and
-                            // 5 with this line changing from 5 to 8 give 15 - 5 + 8 = 18.
+                            // 5 with this line changing from 5 to 8 give 15 - 5 + 8 = 18. A total or
+                            // subtotal left out of the Target keeps its stored value.
                             changedTax = sumofTax - oldTax + newTax;
-                            changedTotal = sumofTotal - oldTotal + newTotal;
-                            changedSubTotal = sumofSubTotal - oldSubTotal + newSubTotal;
+                            changedTotal = sumofTotal - oldTotal + (poLineItem.Contains("pm_totalamount") ? newTotal : oldTotal);
+                            changedSubTotal = sumofSubTotal - oldSubTotal + (poLineItem.Contains("pm_subtotal") ? newSubTotal : oldSubTotal);
 
                             tracingService.Trace("changed tax:" + changedTax);
                             updateTotalTax_PO(changedTax, changedTotal, changedSubTotal, service,POLineItemFromDB["pm_purchaseorderid"]);
