@@ -14,7 +14,7 @@ namespace PMPOLineItemsCreation
         public void Execute(IServiceProvider serviceprovider)
         {
             ITracingService _tracingservice;
-            Entity ent = null;
+            Entity productentity = null;
             Entity POentity = null;
             Entity targetentity = null;
             EntityCollection result = null;
@@ -54,7 +54,7 @@ namespace PMPOLineItemsCreation
                             _tracingservice.Trace("POLine Item is existed Product");
                             // Only the two cost columns are fetched. They are the last fallbacks
                             // for unit cost when the sales order lines give no usable value.
-                            ent = service.Retrieve(((EntityReference)targetentity["pm_productid"]).LogicalName, ((EntityReference)(targetentity["pm_productid"])).Id, new ColumnSet("standardcost", "currentcost"));
+                            productentity = service.Retrieve(((EntityReference)targetentity["pm_productid"]).LogicalName, ((EntityReference)(targetentity["pm_productid"])).Id, new ColumnSet("standardcost", "currentcost"));
 
 
                         }
@@ -243,15 +243,15 @@ namespace PMPOLineItemsCreation
 
                                                 else
                                                 {
-                                                    if (targetentity["pm_productid"] != null && ent != null && ent.Contains("standardcost") && ent["standardcost"] != null && ((Money)ent["standardcost"]).Value != 0)
+                                                    if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("standardcost") && productentity["standardcost"] != null && ((Money)productentity["standardcost"]).Value != 0)
                                                     {
-                                                        _tracingservice.Trace("standerd cost is:" + ((Money)ent["standardcost"]).Value);
-                                                        cost = ((Money)ent["standardcost"]).Value;
+                                                        _tracingservice.Trace("standerd cost is:" + ((Money)productentity["standardcost"]).Value);
+                                                        cost = ((Money)productentity["standardcost"]).Value;
                                                     }
-                                                    else if (targetentity["pm_productid"] != null && ent != null && ent.Contains("currentcost") && ent["currentcost"] != null && ((Money)ent["currentcost"]).Value != 0)
+                                                    else if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("currentcost") && productentity["currentcost"] != null && ((Money)productentity["currentcost"]).Value != 0)
                                                     {
-                                                        _tracingservice.Trace("standerd cost is:" + ((Money)ent["currentcost"]).Value);
-                                                        cost = ((Money)(ent["currentcost"])).Value;
+                                                        _tracingservice.Trace("standerd cost is:" + ((Money)productentity["currentcost"]).Value);
+                                                        cost = ((Money)(productentity["currentcost"])).Value;
                                                     }
                                                     else if (result.Entities[0].Contains("priceperunit") && result.Entities[0]["priceperunit"] != null)
                                                     {
@@ -270,18 +270,18 @@ namespace PMPOLineItemsCreation
                                             {
                                                 _tracingservice.Trace("If Lines Or Zero");
 
-                                                if (targetentity["pm_productid"] != null && ent != null && ent.Contains("standardcost") && ent["standardcost"] != null && ((Money)ent["standardcost"]).Value != 0)
-                                                    cost = ((Money)ent["standardcost"]).Value;
-                                                else if (targetentity["pm_productid"] != null && ent != null && ent.Contains("currentcost") && ent["currentcost"] != null && ((Money)ent["currentcost"]).Value != 0)
-                                                    cost = ((Money)ent["currentcost"]).Value;
+                                                if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("standardcost") && productentity["standardcost"] != null && ((Money)productentity["standardcost"]).Value != 0)
+                                                    cost = ((Money)productentity["standardcost"]).Value;
+                                                else if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("currentcost") && productentity["currentcost"] != null && ((Money)productentity["currentcost"]).Value != 0)
+                                                    cost = ((Money)productentity["currentcost"]).Value;
                                             }
                                         }
                                         else
                                         {
-                                            if (targetentity["pm_productid"] != null && ent != null && ent.Contains("standardcost") && ent["standardcost"] != null && ((Money)ent["standardcost"]).Value != 0)
-                                                cost = ((Money)ent["standardcost"]).Value;
-                                            else if (targetentity["pm_productid"] != null && ent != null && ent.Contains("currentcost") && ent["currentcost"] != null && ((Money)(ent["currentcost"])).Value != 0)
-                                                cost = ((Money)(ent["currentcost"])).Value;
+                                            if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("standardcost") && productentity["standardcost"] != null && ((Money)productentity["standardcost"]).Value != 0)
+                                                cost = ((Money)productentity["standardcost"]).Value;
+                                            else if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("currentcost") && productentity["currentcost"] != null && ((Money)(productentity["currentcost"])).Value != 0)
+                                                cost = ((Money)(productentity["currentcost"])).Value;
 
                                             _tracingservice.Trace("Cost Of The Product Is:" + cost);
                                         }
@@ -289,10 +289,10 @@ namespace PMPOLineItemsCreation
                                     }
                                     else
                                     {
-                                        if (targetentity["pm_productid"] != null && ent != null && ent.Contains("standardcost") && ent["standardcost"] != null && ((Money)ent["standardcost"]).Value != 0)
-                                            cost = ((Money)ent["standardcost"]).Value;
-                                        else if (targetentity["pm_productid"] != null && ent != null && ent.Contains("currentcost") && ent["currentcost"] != null && ((Money)ent["currentcost"]).Value != 0)
-                                            cost = ((Money)ent["currentcost"]).Value;
+                                        if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("standardcost") && productentity["standardcost"] != null && ((Money)productentity["standardcost"]).Value != 0)
+                                            cost = ((Money)productentity["standardcost"]).Value;
+                                        else if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("currentcost") && productentity["currentcost"] != null && ((Money)productentity["currentcost"]).Value != 0)
+                                            cost = ((Money)productentity["currentcost"]).Value;
                                         _tracingservice.Trace("Cost Of The Product Is:" + cost);
 
 
@@ -360,15 +360,15 @@ namespace PMPOLineItemsCreation
                             if (!(bool)targetentity["pm_isproductoverriden"])
                             {
 
-                                if (ent != null && ent.Contains("standardcost") && ent["standardcost"] != null && targetentity["pm_productid"] != null && ((Money)ent["standardcost"]).Value != 0)
+                                if (productentity != null && productentity.Contains("standardcost") && productentity["standardcost"] != null && targetentity["pm_productid"] != null && ((Money)productentity["standardcost"]).Value != 0)
                                 {
-                                    _tracingservice.Trace("standerd cost is:" + ((Money)ent["standardcost"]).Value);
-                                    cost = ((Money)ent["standardcost"]).Value;
+                                    _tracingservice.Trace("standerd cost is:" + ((Money)productentity["standardcost"]).Value);
+                                    cost = ((Money)productentity["standardcost"]).Value;
                                 }
-                                else if (targetentity["pm_productid"] != null && ent != null && ent.Contains("currentcost") && ent["currentcost"] != null && ((Money)ent["currentcost"]).Value != 0)
+                                else if (targetentity["pm_productid"] != null && productentity != null && productentity.Contains("currentcost") && productentity["currentcost"] != null && ((Money)productentity["currentcost"]).Value != 0)
                                 {
-                                    _tracingservice.Trace("standerd cost is:" + ((Money)ent["currentcost"]).Value);
-                                    cost = ((Money)(ent["currentcost"])).Value;
+                                    _tracingservice.Trace("standerd cost is:" + ((Money)productentity["currentcost"]).Value);
+                                    cost = ((Money)(productentity["currentcost"])).Value;
                                 }
                                 else if (result != null && result.Entities.Count > 0 && result.Entities[0].Contains("priceperunit") && result.Entities[0]["priceperunit"] != null)
                                 {
@@ -554,7 +554,7 @@ namespace PMPOLineItemsCreation
         /// Returns only top-level string attributes. Attributes whose AttributeOf is set belong to
         /// another attribute and are excluded. With a null service the list is empty.
         /// </summary>
-        private List<AttributeMetadata> RetrieveAttrMeta(string p, IOrganizationService service)
+        private List<AttributeMetadata> RetrieveAttrMeta(string logicalName, IOrganizationService service)
         {
             var attrmetadatalist = new List<AttributeMetadata>();
             if (service != null)
@@ -562,7 +562,7 @@ namespace PMPOLineItemsCreation
                 var entityRequest = new RetrieveEntityRequest
                 {
                     EntityFilters = EntityFilters.Attributes,
-                    LogicalName = p
+                    LogicalName = logicalName
                 };
                 var entityResponse = (RetrieveEntityResponse)service.Execute(entityRequest);
                 EntityMetadata metadataEntity = entityResponse.EntityMetadata;
