@@ -21,8 +21,6 @@ namespace PoSalesTax_PurchaseManager
                                 decimal sumofTax = 0;
                                 decimal sumofSubTotal = 0;
                                 decimal sumofTotal = 0;
-                                string logicalName = string.Empty;
-                                string OrganizationName = string.Empty;
 
                                 IPluginExecutionContext context = (IPluginExecutionContext)serviceprovider.GetService(typeof(IPluginExecutionContext));
                                 IOrganizationServiceFactory orgFactory = (IOrganizationServiceFactory)serviceprovider.GetService(typeof(IOrganizationServiceFactory));
@@ -141,7 +139,7 @@ namespace PoSalesTax_PurchaseManager
 
                 else if (context.MessageName.ToLower() == "delete")
                 {
-                    decimal oldSumOfTax = 0;
+                    decimal oldTax = 0;
                     decimal actualSumofTax = 0;
                     decimal oldTotal = 0;
                     decimal actualTotalSum = 0;
@@ -155,12 +153,12 @@ namespace PoSalesTax_PurchaseManager
                         // with pm_purchaseorderid among its columns. Delete only passes an
                         // EntityReference, so the image is the only source of the line's old
                         // amounts and parent order.
-                        Entity POLineItemFromImg = (Entity)context.PreEntityImages["PoLine_TaxImg"];
+                        Entity POLineItemFromImg = context.PreEntityImages["PoLine_TaxImg"];
                         tracingService.Trace("poline from img");
                         
 
                         if (POLineItemFromImg.Contains("pm_tax") && POLineItemFromImg["pm_tax"] != null)
-                            oldSumOfTax = ((Money)POLineItemFromImg["pm_tax"]).Value;
+                            oldTax = ((Money)POLineItemFromImg["pm_tax"]).Value;
 
                         if (POLineItemFromImg.Contains("pm_totalamount") && POLineItemFromImg["pm_totalamount"] != null)
                             oldTotal = ((Money)POLineItemFromImg["pm_totalamount"]).Value;
@@ -168,14 +166,14 @@ namespace PoSalesTax_PurchaseManager
                         if (POLineItemFromImg.Contains("pm_subtotal") && POLineItemFromImg["pm_subtotal"] != null)
                             oldSubTotal = ((Money)POLineItemFromImg["pm_subtotal"]).Value;
 
-                        tracingService.Trace("old tax:" + oldSumOfTax);
+                        tracingService.Trace("old tax:" + oldTax);
                         sumofTax = RetrieveSumofAllPOLTaxes(POLineItemFromImg, service, out sumofTotal, out sumofSubTotal);
                         tracingService.Trace("Sum of all polines:" + sumofTax);
                         // The line being deleted is still counted in the query sum, so its
                         // pre-image tax is taken off. For example, 10 + 5 deleting the 5 gives 15
                         // - 5 = 10. A zero sum is written as zero rather than going negative.
                         if (sumofTax != 0)
-                            actualSumofTax = sumofTax - oldSumOfTax;
+                            actualSumofTax = sumofTax - oldTax;
                         else
                             if (sumofTax == 0)
                             actualSumofTax = 0;
@@ -204,14 +202,14 @@ namespace PoSalesTax_PurchaseManager
         }
 
         /// <summary>
-        /// Writes the three figures onto the purchase order named by p, which must be an
-        /// EntityReference. Only these three attributes are sent, so no other order fields are
+        /// Writes the three figures onto the purchase order named by purchaseOrder, which must be
+        /// an EntityReference. Only these three attributes are sent, so no other order fields are
         /// overwritten.
         /// </summary>
-        private void updateTotalTax_PO(decimal SumofTax, decimal SumofTotal, decimal sumofSubTotal, IOrganizationService service,object p)
+        private void updateTotalTax_PO(decimal SumofTax, decimal SumofTotal, decimal sumofSubTotal, IOrganizationService service,object purchaseOrder)
         {
-            Entity PO = new Entity(((EntityReference)p).LogicalName);
-            PO.Id = ((EntityReference)p).Id;
+            Entity PO = new Entity(((EntityReference)purchaseOrder).LogicalName);
+            PO.Id = ((EntityReference)purchaseOrder).Id;
             // The line sum of pm_tax goes into the order's pm_totaltax, while the total and
             // subtotal keep the same attribute names as on the line.
             PO["pm_totaltax"] = new Money(SumofTax);
@@ -266,19 +264,19 @@ namespace PoSalesTax_PurchaseManager
                 RetrieveMultipleResponse retrieveMultipleResponse = (RetrieveMultipleResponse)service.Execute(retrieveMultipleRequest);
                 if (retrieveMultipleResponse.EntityCollection.Entities.Count > 0)
                 {
-                    foreach (Entity po in retrieveMultipleResponse.EntityCollection.Entities)
+                    foreach (Entity poLine in retrieveMultipleResponse.EntityCollection.Entities)
                     {
-                        if (po.Contains("pm_tax") && po["pm_tax"] != null)
+                        if (poLine.Contains("pm_tax") && poLine["pm_tax"] != null)
                         {
-                            SumofTax = SumofTax + ((Money)po["pm_tax"]).Value;
+                            SumofTax = SumofTax + ((Money)poLine["pm_tax"]).Value;
                         }
-                        if (po.Contains("pm_totalamount") && po["pm_totalamount"] != null)
+                        if (poLine.Contains("pm_totalamount") && poLine["pm_totalamount"] != null)
                         {
-                            sumTotal = sumTotal + ((Money)po["pm_totalamount"]).Value;
+                            sumTotal = sumTotal + ((Money)poLine["pm_totalamount"]).Value;
                         }
-                        if (po.Contains("pm_subtotal") && po["pm_subtotal"] != null)
+                        if (poLine.Contains("pm_subtotal") && poLine["pm_subtotal"] != null)
                         {
-                            sumsubtotal = sumsubtotal + ((Money)po["pm_subtotal"]).Value;
+                            sumsubtotal = sumsubtotal + ((Money)poLine["pm_subtotal"]).Value;
                         }
 
                        
